@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace db.Tests
+{
+    public class StartupTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+
+        private string DbPath => Path.Combine(folder, "t.db");
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        private object Invoke(object sql, string p = "secret")
+        {
+            var input = new Dictionary<string, object> { ["dbPath"] = DbPath, ["p"] = p, ["sql"] = sql };
+            return new Startup().Invoke(input);
+        }
+
+        [Fact]
+        public void QueryGivesRowsWithBlobAsBase64DateTimeAsText()
+        {
+            Invoke(new List<string>
+            {
+                "create table b(id integer, data blob, d datetime)",
+                "insert into b values (1, x'0102', '2020-01-02 03:04:05')"
+            });
+
+            var rows = (List<object>)Invoke("SELECT * from b order by id");
+
+            var first = (Dictionary<string, object>)Assert.Single(rows);
+            Assert.Equal(1L, first["id"]);
+            Assert.Equal("AQI=", first["data"]);
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5).ToString(), first["d"]);
+        }
+
+        [Fact]
+        public void StatementGivesCountOfRowsChanged()
+        {
+            Assert.Equal(0, Invoke("create table t(a integer, b text)"));
+            Assert.Equal(2, Invoke("insert into t values (1, 'x'), (2, 'y')"));
+        }
+
+        [Fact]
+        public void BatchRunsAsOneTransaction()
+        {
+            Assert.Equal(true, Invoke(new List<string> { "create table t(a integer)", "insert into t values (1)" }));
+
+            Assert.Throws<SQLiteException>(() => Invoke(new List<string> { "insert into t values (2)", "insert into missing values (3)" }));
+
+            var row = (Dictionary<string, object>)Assert.Single((List<object>)Invoke("select a from t"));
+            Assert.Equal(1L, row["a"]);
+        }
+
+        [Fact]
+        public void OtherKindOfSqlGivesFalse()
+        {
+            Assert.Equal(false, Invoke(new[] { "create table t(a integer)" }));
+        }
+
+        [Fact]
+        public void FileIsEncryptedAndAnotherPCannotReadIt()
+        {
+            Invoke("create table t(a integer)");
+
+            var header = Encoding.ASCII.GetString(File.ReadAllBytes(DbPath), 0, 15);
+            Assert.NotEqual("SQLite format 3", header);
+            var error = Assert.Throws<SQLiteException>(() => Invoke("select * from t", "other"));
+            Assert.Contains("file is not a database", error.Message);
+        }
+    }
+}
