@@ -83,7 +83,7 @@ namespace db
                             dr.GetValues(values);
                             for (var fieldIndex = 0; fieldIndex < dr.FieldCount; fieldIndex++)
                             {
-                                Type fieldType = dr.GetFieldType(fieldIndex);
+                                Type fieldType = values[fieldIndex] is DBNull ? typeof(DBNull) : dr.GetFieldType(fieldIndex); // a NULL stays as it is
                                 if (fieldType == typeof(byte[]) || fieldType == typeof(char[])) // jsonparsing of these binary types just takes forever
                                     values[fieldIndex] = Convert.ToBase64String((byte[])values[fieldIndex]);
                                 else if (fieldType == typeof(Guid) || fieldType == typeof(DateTime))

@@ -25,20 +25,25 @@ namespace db.Tests
         }
 
         [Fact]
-        public void QueryGivesRowsWithBlobAsBase64DateTimeAsText()
+        public void QueryGivesRowsWithBlobAsBase64DateTimeAsTextAndNullAsItIs()
         {
             Invoke(new List<string>
             {
                 "create table b(id integer, data blob, d datetime)",
-                "insert into b values (1, x'0102', '2020-01-02 03:04:05')"
+                "insert into b values (1, x'0102', '2020-01-02 03:04:05')",
+                "insert into b values (2, null, null)"
             });
 
             var rows = (List<object>)Invoke("SELECT * from b order by id");
 
-            var first = (Dictionary<string, object>)Assert.Single(rows);
+            Assert.Equal(2, rows.Count);
+            var first = (Dictionary<string, object>)rows[0];
             Assert.Equal(1L, first["id"]);
             Assert.Equal("AQI=", first["data"]);
             Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5).ToString(), first["d"]);
+            var second = (Dictionary<string, object>)rows[1];
+            Assert.Equal(DBNull.Value, second["data"]);
+            Assert.Equal(DBNull.Value, second["d"]);
         }
 
         [Fact]
