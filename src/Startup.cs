@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Data.SQLite;
 
@@ -23,7 +24,7 @@ namespace db
             if (command is String)
             {
                 var commandString = (string)command;
-                if (commandString.StartsWith("select ", StringComparison.InvariantCultureIgnoreCase))
+                if (Regex.IsMatch(commandString, @"^\s*(select|with)\s", RegexOptions.IgnoreCase))
                     return ExecuteQuery(commandString, connectionString);
                 else
                     return ExecuteNonQuery(commandString, connectionString);
@@ -70,6 +71,8 @@ namespace db
 
                     using (var dataReader = command.ExecuteReader(System.Data.CommandBehavior.CloseConnection))
                     {
+                        if (dataReader.FieldCount == 0) // a WITH clause before an insert, update or delete
+                            return dataReader.RecordsAffected;
                         var fieldNames = new string[dataReader.FieldCount];
                         for (int fieldIndex = 0; fieldIndex < dataReader.FieldCount; fieldIndex++)
                         {

@@ -44,6 +44,10 @@ namespace db.Tests
             var second = (Dictionary<string, object>)rows[1];
             Assert.Equal(DBNull.Value, second["data"]);
             Assert.Equal(DBNull.Value, second["d"]);
+
+            Assert.Equal(2, ((List<object>)Invoke(" \tselect\nid from b")).Count);
+            var withRow = (Dictionary<string, object>)Assert.Single((List<object>)Invoke("with x as (select 2 as id) select b.id from b join x using (id)"));
+            Assert.Equal(2L, withRow["id"]);
         }
 
         [Fact]
@@ -51,6 +55,7 @@ namespace db.Tests
         {
             Assert.Equal(0, Invoke("create table t(a integer, b text)"));
             Assert.Equal(2, Invoke("insert into t values (1, 'x'), (2, 'y')"));
+            Assert.Equal(1, Invoke("with x as (select 2 as a) delete from t where a in (select a from x)"));
         }
 
         [Fact]
