@@ -78,15 +78,14 @@ namespace db
                         {
                             fieldNames[fieldIndex] = dataReader.GetName(fieldIndex);
                         }
-                        var dr = (System.Data.IDataRecord)dataReader;
                         while (dataReader.Read())
                         {
                             var row = new Dictionary<string, object>();
-                            var values = new object[dr.FieldCount];
-                            dr.GetValues(values);
-                            for (var fieldIndex = 0; fieldIndex < dr.FieldCount; fieldIndex++)
+                            var values = new object[dataReader.FieldCount];
+                            dataReader.GetValues(values);
+                            for (var fieldIndex = 0; fieldIndex < dataReader.FieldCount; fieldIndex++)
                             {
-                                Type fieldType = values[fieldIndex] is DBNull ? typeof(DBNull) : dr.GetFieldType(fieldIndex); // a NULL stays as it is
+                                Type fieldType = values[fieldIndex] is DBNull ? typeof(DBNull) : dataReader.GetFieldType(fieldIndex); // a NULL stays as it is
                                 if (fieldType == typeof(byte[]) || fieldType == typeof(char[])) // jsonparsing of these binary types just takes forever
                                     values[fieldIndex] = Convert.ToBase64String((byte[])values[fieldIndex]);
                                 else if (fieldType == typeof(Guid) || fieldType == typeof(DateTime))
