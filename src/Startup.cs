@@ -54,8 +54,7 @@ namespace db
             var sb = new StringBuilder();
             foreach (byte b in bytes)
             {
-                var hex = b.ToString("x2");
-                sb.Append(hex);
+                sb.Append(b.ToString("x2"));
             }
             return sb.ToString();
         }
@@ -108,8 +107,7 @@ namespace db
                 using (SQLiteCommand command = new SQLiteCommand(commandString, connection))
                 {
                     connection.Open();
-                    var result = command.ExecuteNonQuery();
-                    return result;
+                    return command.ExecuteNonQuery();
                 }
             }
         }
